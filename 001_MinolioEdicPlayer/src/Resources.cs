@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using Minolio.Common;
-using Minolio.Common.WinApi;
+using static Minolio.Common.WinApi;
 
 namespace Minolio.EdicPlayer {
 	internal class Resources : Common.Resources {

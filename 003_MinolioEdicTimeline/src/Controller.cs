@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
-using Minolio.Common.WinApi;
+using static Minolio.Common.WinApi;
 
 namespace Minolio.EdicTimeline
 {

@@ -51,17 +51,21 @@ namespace Minolio.EdicTimeline {
                 }
             }
             // Blacklist entries are prefixes, so each entry also excludes everything beneath it.
+            // A folder the platform doesn't have reads as "", which has no parent.
+            Func<Environment.SpecialFolder, string> parentOf = folder => Environment.GetFolderPath(folder) == "" ? "" : Path.GetDirectoryName(Environment.GetFolderPath(folder));
             blackList.AddRange(new string[] {
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles),
                 Environment.GetFolderPath(Environment.SpecialFolder.Cookies),
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                Path.Combine(Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)), "Program Files"),
-                Path.Combine(Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)), "Program Files (x86)"),
+                Path.Combine(parentOf(Environment.SpecialFolder.ProgramFiles), "Program Files"),
+                Path.Combine(parentOf(Environment.SpecialFolder.ProgramFiles), "Program Files (x86)"),
                 Environment.GetFolderPath(Environment.SpecialFolder.Programs),
-                Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.System)),
+                parentOf(Environment.SpecialFolder.System),
             });
+            // Such folders stay out: an empty or relative prefix would drop every path or none.
+            blackList.RemoveAll(path => !Path.IsPathRooted(path));
         }
     }
 }

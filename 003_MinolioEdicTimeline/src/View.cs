@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
-using Minolio.Common.WinApi;
+using static Minolio.Common.WinApi;
 
 namespace Minolio.EdicTimeline
 {

@@ -104,9 +104,9 @@ namespace Minolio.EdicTimeline {
                                     break;
                                 case WatcherChangeTypes.Renamed:
                                     string oldPath = ((RenamedEventArgs)e).OldFullPath;
-                                    // The trailing backslash keeps a folder named "rec" from
+                                    // The trailing separator keeps a folder named "rec" from
                                     // matching files under "rec2".
-                                    foreach (string path in fileList.FindAll(delegate(string path) {return path.IndexOf(oldPath + "\\") == 0;})) {
+                                    foreach (string path in fileList.FindAll(delegate(string path) {return path.IndexOf(oldPath + Path.DirectorySeparatorChar) == 0;})) {
                                         // Replace swaps every occurrence of the old folder path,
                                         // not only the leading one.
                                         FileInfo fileInfo = new FileInfo(path.Replace(oldPath, e.FullPath));
@@ -119,7 +119,7 @@ namespace Minolio.EdicTimeline {
                                 case WatcherChangeTypes.Deleted:
                                     // Deleting a folder raises one event for the folder only, so
                                     // every listed file beneath it is removed here.
-                                    foreach (string path in fileList.FindAll(delegate(string path) {return path.IndexOf(e.FullPath + "\\") == 0;})) {
+                                    foreach (string path in fileList.FindAll(delegate(string path) {return path.IndexOf(e.FullPath + Path.DirectorySeparatorChar) == 0;})) {
                                         FileInfo fileInfo = new FileInfo(path);
                                         fileList.Remove(fileInfo.path);
                                         OnGotFileSystemEvent(this, new ModelEvent(EventType.FileRemoved, fileInfo));

@@ -77,6 +77,8 @@ namespace Minolio.Common {
 		}
 
 		public static class User32 {
+			public const int SW_RESTORE = 9;
+
 			[DllImport("user32.dll")]
 			public extern static int DestroyIcon(IntPtr hIcon);
 
