@@ -6,9 +6,8 @@ using System.Threading;
 using System.Windows.Forms;
 using System.ComponentModel;
 using Minolio.Common;
-using Minolio.Common.WindowsForms;
 //For view
-using Minolio.EdicPlayer.View;
+using static Minolio.EdicPlayer.View;
 
 
 namespace Minolio.EdicPlayer {
@@ -137,9 +136,9 @@ namespace Minolio.EdicPlayer {
 				} catch( FileFormatIsNotSupportedException ffInvalidException ) {
 					Program.log.Warn( ffInvalidException );
 					Program.view.ShowWarning( Program.resources.localizedStrings[ "M_FileFormatException" ] );
-					// After Close the remaining setup still runs on the same call, since there is
-					// no return here.
+					// Nothing more is set up once the form is closed.
 					Program.view.mainForm.Close();
+					return;
 				}
 			} else {
 				if( Program.view.fileDialogs.openFileDialog.ShowDialog( Program.view.mainForm ) != DialogResult.OK ) {
@@ -170,7 +169,7 @@ namespace Minolio.EdicPlayer {
 				Process openFileProcess = new Process();
 				// Opening a file starts a new instance of this program rather than replacing the
 				// current recording.
-				openFileProcess.StartInfo.FileName = string.Format( "\"{0}\"", Assembly.GetExecutingAssembly().Location );
+				openFileProcess.StartInfo.FileName = Assembly.GetExecutingAssembly().Location;
 				openFileProcess.Start();
 			} else if( sender == Program.view.mainMenu.SaveFileItem ) {
 				if( Program.view.fileDialogs.saveFileDialog.ShowDialog( Program.view.mainForm ) == DialogResult.OK ) {

@@ -86,12 +86,12 @@ namespace Minolio.EdicPlayer {
         /// <summary>
         /// A region is applied only when both index and length are given.
         /// </summary>
-        internal void Load(String path, Int64? activeRegionIndex, Int64? activeRegionLength) {
+        internal void Load(String path, Int64? activeRegionIndex = null, Int64? activeRegionLength = null) {
             // Components are built once; a second load opens the file in a fresh copy of this
             // program instead of reloading in place.
             if (loaded) {
                 var process = new Process();
-                process.StartInfo.FileName = String.Format("\"{0}\"", Assembly.GetExecutingAssembly().Location);
+                process.StartInfo.FileName = Assembly.GetExecutingAssembly().Location;
                 process.StartInfo.Arguments = String.Format("\"{0}\" --nosplash", path);
                 if (activeRegionIndex.HasValue && activeRegionLength.HasValue) {
                     // Passes the region in the same "-trim a-b" form that LoadWithArguments

@@ -94,6 +94,21 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
             }
         }
 
+        /// <summary>
+        /// Fills data with up to dataLength samples: from the GettingData handler where one is set
+        /// (the processing chain), else straight from the stream. Returns the count, 0 at the end.
+        /// </summary>
+        public int GetData(float[] data, int dataLength)
+        {
+            int length;
+            if (GettingData != null)
+                length = OnGettingData(data, dataLength);
+            else
+                length = Math.Max(0, Bass.BASS_ChannelGetData(streamHandle, data, dataLength * 4) / 4);
+            OnGotData(data, length);
+            return length;
+        }
+
         protected virtual int OnGettingData(float[] data, int dataLength)
         {
             if (GettingData != null)

@@ -4,33 +4,33 @@ using System.Runtime.InteropServices;
 namespace Minolio.EdicPlayer.AudioEngine.Components
 {
     /// <summary>
-    /// Encodes through native libFLAC. The context is 0 after disposal, and every call is then
+    /// Encodes through native libFLAC. The context is zero after disposal, and every call is then
     /// ignored.
     /// </summary>
     internal class FlacWriter : AudioStreamWriter, IDisposable
     {
-        int context;
+        IntPtr context;
         int[] buffer;
         byte[] buffer8;
         short[] buffer16;
         [DllImport("LibFlac")]
-        static extern int FLAC__stream_encoder_new();
+        static extern IntPtr FLAC__stream_encoder_new();
         [DllImport("LibFlac")]
-        static extern bool FLAC__stream_encoder_finish(int context);
+        static extern bool FLAC__stream_encoder_finish(IntPtr context);
         [DllImport("LibFlac")]
-        static extern bool FLAC__stream_encoder_delete(int context);
+        static extern bool FLAC__stream_encoder_delete(IntPtr context);
         [DllImport("LibFlac")]
-        static extern bool FLAC__stream_encoder_set_channels(int context, int value);
+        static extern bool FLAC__stream_encoder_set_channels(IntPtr context, int value);
         [DllImport("LibFlac")]
-        static extern bool FLAC__stream_encoder_set_bits_per_sample(int context, int value);
+        static extern bool FLAC__stream_encoder_set_bits_per_sample(IntPtr context, int value);
         [DllImport("LibFlac")]
-        static extern bool FLAC__stream_encoder_set_sample_rate(int context, int value);
+        static extern bool FLAC__stream_encoder_set_sample_rate(IntPtr context, int value);
         [DllImport("LibFlac")]
-        static extern bool FLAC__stream_encoder_set_compression_level(int context, int value);
+        static extern bool FLAC__stream_encoder_set_compression_level(IntPtr context, int value);
         [DllImport("LibFlac", CharSet = CharSet.Ansi)]
-        static extern int FLAC__stream_encoder_init_file(int context, string file, int progressCallBack, int userData);
+        static extern int FLAC__stream_encoder_init_file(IntPtr context, string file, IntPtr progressCallBack, IntPtr userData);
         [DllImport("LibFlac")]
-        private static extern bool FLAC__stream_encoder_process_interleaved(int context, int[] buffer, int samples);
+        private static extern bool FLAC__stream_encoder_process_interleaved(IntPtr context, int[] buffer, int samples);
 
         public FlacWriter(string path, int channels, int sampleRate, int bitDepth) : base(path, channels, sampleRate, bitDepth)
         {
@@ -40,12 +40,12 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
             FLAC__stream_encoder_set_sample_rate(context, sampleRate);
             // Fixed compression level 5.
             FLAC__stream_encoder_set_compression_level(context, 5);
-            FLAC__stream_encoder_init_file(context, path, 0, 0);
+            FLAC__stream_encoder_init_file(context, path, IntPtr.Zero, IntPtr.Zero);
         }
 
         private void write(byte[] data, int length)
         {
-            if (context == 0) return;
+            if (context == IntPtr.Zero) return;
             if (buffer == null || buffer.Length != length)
                 buffer = new int[length];
             for (int i = 0; i < buffer.Length; i++)
@@ -60,7 +60,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
         }
         private void write(short[] data, int length)
         {
-            if (context == 0) return;
+            if (context == IntPtr.Zero) return;
             if (buffer == null || buffer.Length != length)
                 buffer = new int[length];
             for (int i = 0; i < length; i++)
@@ -72,8 +72,8 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
 
         public override void Write(float[] data, int length)
         {
-            if (context == 0) return;
-            // Any bit depth above 8 is converted through the 16-bit scaling.
+            if (context == IntPtr.Zero) return;
+            // Depths above 8 are scaled to the bit depth the encoder was told, e.g. 8388607 for 24.
             if (bitDepth <= 8)
             {
                 if (buffer8 == null || buffer8.Length != length)
@@ -87,24 +87,25 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
             }
             else
             {
-                if (buffer16 == null || buffer16.Length != length)
-                    buffer16 = new short[length];
+                if (buffer == null || buffer.Length != length)
+                    buffer = new int[length];
+                double scale = (1L << (bitDepth - 1)) - 1;
                 for (int i = 0; i < length; i++)
                 {
-                    buffer16[i] = (short)(data[i] * 32767);
+                    buffer[i] = (int)(Math.Max(-1f, Math.Min(1f, data[i])) * scale);
                 }
-                write(buffer16, length);
+                FLAC__stream_encoder_process_interleaved(context, buffer, length / channels);
             }
         }
 
         public override void Dispose()
         {
-            if (context == 0) return;
+            if (context == IntPtr.Zero) return;
             // finish flushes the remaining frames and completes the file before the encoder is
             // deleted.
             FLAC__stream_encoder_finish(context);
             FLAC__stream_encoder_delete(context);
-            context = 0;
+            context = IntPtr.Zero;
         }
     }
 }
