@@ -308,11 +308,12 @@ namespace Minolio.EdicPlayer {
                             minLevelPosition = i;
                         }
                         // Once a block of maxPauseLength windows is over, its quietest position
-                        // becomes a marker. The data sent with it is the last window read, not the
-                        // window at that position.
+                        // becomes a marker, sent with the window at that position.
                         if (++minLevelCounter == maxPauseLength) {
                             minLevelCounter = 0;
                             this.PauseMarkers.Add(minLevelPosition);
+                            audioStream.Position = startPosition + minLevelPosition;
+                            audioStream.GetData(window, window.Length);
                             OnPauseDetected(window, window.Length, minLevelPosition);
                             minLevelPosition = -1;
                             minLevel = Single.MaxValue;
