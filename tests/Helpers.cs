@@ -26,6 +26,16 @@ namespace Minolio.Tests {
 			return path;
 		}
 
+		/// <summary>A copy of the output folder, programs, libraries and Resources/, less some files.</summary>
+		public static string CopyOfBin(params string[] leftOut) {
+			string folder = TempFolder();
+			Directory.CreateDirectory(Path.Combine(folder, "Resources"));
+			foreach (var file in Directory.GetFiles(BinFolder).Concat(Directory.GetFiles(Path.Combine(BinFolder, "Resources"))))
+				if (!leftOut.Contains(Path.GetFileName(file)))
+					File.Copy(file, Path.Combine(folder, file.Substring(BinFolder.Length + 1)));
+			return folder;
+		}
+
 		/// <summary>Runs the UI message loop until the condition holds or the time is up.</summary>
 		public static bool Pump(Func<bool> until, int milliseconds = 10000) {
 			var watch = Stopwatch.StartNew();

@@ -403,6 +403,15 @@ namespace Minolio.Tests {
 		}
 
 		[Fact]
+		public void AnUnhandledErrorShowsAMessageBeforeTheEnd() {
+			// Without the audio library the model can't be made, and the error message waits.
+			string copy = Helpers.CopyOfBin("Bass.Net.dll");
+			var player = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(copy, "EdicPlayer.exe") + "\"") { UseShellExecute = false, RedirectStandardError = true });
+			Assert.False(player.WaitForExit(6000));
+			player.Kill();
+		}
+
+		[Fact]
 		public void ChainRulesHoldOnTheirOwn() {
 			start(recording("rules.wav", 3, Helpers.Tone(Rate, 0.5)));
 			var info = model.audioInfo;

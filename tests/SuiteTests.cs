@@ -13,14 +13,9 @@ namespace Minolio.Tests {
 	/// only record their arguments (copies of Tests.exe, see Runner).
 	/// </summary>
 	public class SuiteTests {
-		readonly string folder = Helpers.TempFolder();
+		readonly string folder = Helpers.CopyOfBin();
 
 		public SuiteTests() {
-			foreach (var file in Directory.GetFiles(Helpers.BinFolder))
-				File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-			Directory.CreateDirectory(Path.Combine(folder, "Resources"));
-			foreach (var file in Directory.GetFiles(Path.Combine(Helpers.BinFolder, "Resources")))
-				File.Copy(file, Path.Combine(folder, "Resources", Path.GetFileName(file)));
 			File.Copy(Path.Combine(Helpers.BinFolder, "Tests.exe"), Path.Combine(folder, "EdicPlayer.exe"), true);
 			File.Copy(Path.Combine(Helpers.BinFolder, "Tests.exe"), Path.Combine(folder, "EdicTimeline.exe"), true);
 		}
