@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace Minolio.EdicPlayer.AudioEngine.Components
 {
     /// <summary>
-    /// Encodes through native libFLAC. The context is zero after disposal, and every call is then
+    /// Encodes through native libFLAC. The context is 0 after disposal, and every call is then
     /// ignored.
     /// </summary>
     internal class FlacWriter : AudioStreamWriter, IDisposable
