@@ -186,14 +186,14 @@ namespace Minolio.Tests {
 			Assert.Equal(1f, model.audioPlayer.Volume);
 			model.audioPlayer.PlayPause();
 			Assert.True(Helpers.Pump(() => model.audioPlayer.LeftLevel > 0, 3000));
-			Assert.Equal(0.5, model.audioPlayer.LeftLevel, 1);
-			Assert.Equal(0.25, model.audioPlayer.RightLevel, 1);
+			Assert.Equal(0.5, model.audioPlayer.LeftLevel, 0.03);
+			Assert.Equal(0.25, model.audioPlayer.RightLevel, 0.03);
 
 			view.playbackControl.volumeTrackBar.Value = 50;
 			controller.viewDidChanged(view.playbackControl.volumeTrackBar, EventArgs.Empty);
 			Assert.Equal(0.5f, model.audioPlayer.Volume);
 			Helpers.Pump(() => false, 200);
-			Assert.Equal(0.25, model.audioPlayer.LeftLevel, 1);
+			Assert.Equal(0.25, model.audioPlayer.LeftLevel, 0.03);
 		}
 
 		[Fact]
@@ -253,9 +253,9 @@ namespace Minolio.Tests {
 
 			Assert.Equal(2, model.peaksBuilder.Peaks.Count);
 			var left = model.peaksBuilder.Peaks[0];
-			Assert.Equal(-0.6, left.Where((value, i) => i % 2 == 0).Average(), 1);
-			Assert.Equal(0.6, left.Where((value, i) => i % 2 == 1).Average(), 1);
-			Assert.Equal(0.3, model.peaksBuilder.Peaks[1].Max(), 1);
+			Assert.Equal(-0.6, left.Where((value, i) => i % 2 == 0).Average(), 0.05);
+			Assert.Equal(0.6, left.Where((value, i) => i % 2 == 1).Average(), 0.05);
+			Assert.Equal(0.3, model.peaksBuilder.Peaks[1].Max(), 0.02);
 		}
 
 		[Fact]
@@ -315,7 +315,7 @@ namespace Minolio.Tests {
 		public void MixingChannelsGivesTheirMixOnBothChains() {
 			start(recording("mix.wav", 3, (i, c) => c == 0 ? 0.4 : -0.2));
 			model.audioFileStreamProcessing.Mixer.Enable = model.audioOutputStreamProcessing.Mixer.Enable = true;
-			Assert.All(read(model.audioFileStream, 1000, 100), x => Assert.Equal(0.1, x, 3));
+			Assert.All(read(model.audioFileStream, 1000, 100), x => Assert.Equal(0.1, x, 0.001));
 		}
 
 		[Fact]
@@ -426,7 +426,7 @@ namespace Minolio.Tests {
 			var block = new float[1000];
 			model.audioFileStream.Position = 0;
 			Assert.Equal(1000, reading.ReadData(block, 1000));
-			Assert.Equal(0.5 * Math.Sin(2 * Math.PI * 440 * 1 / Rate), block[2], 4);
+			Assert.Equal(0.5 * Math.Sin(2 * Math.PI * 440 * 1 / Rate), block[2], 0.0001);
 			model.audioFileStream.Position = info.Length - 100;
 			Assert.Equal(100, reading.ReadData(block, 1000));
 			Assert.Equal(0, reading.ReadData(block, 1000));
@@ -447,7 +447,7 @@ namespace Minolio.Tests {
 			fft.PerformFFT(0, hum, null, real, imag);
 			fft.PerformFFT(1, real, imag, back, new float[2048]);
 			for (int i = 0; i < hum.Length; i++)
-				Assert.Equal(hum[i], back[i], 4);
+				Assert.Equal(hum[i], back[i], 0.0001);
 
 			var autoPause = model.autoPauseControl;
 			autoPause.AutoPauseDuration = 2;
