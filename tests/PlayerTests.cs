@@ -154,16 +154,16 @@ namespace Minolio.Tests {
 		[Fact]
 		public void ShiftsStayInTheRegion() {
 			start(recording("shift.wav", 20, Helpers.Tone(Rate, 0.3)), Rate * 2 * 2, Rate * 2 * 10);
-			long start_ = model.audioInfo.ActiveRegionIndex;
+			long regionStart = model.audioInfo.ActiveRegionIndex;
 			key(Keys.Left);
-			Assert.Equal(start_, model.audioOutputStream.Position);
+			Assert.Equal(regionStart, model.audioOutputStream.Position);
 			key(Keys.Right);
-			Assert.Equal(start_ + Rate * 2 * 5, model.audioOutputStream.Position);
+			Assert.Equal(regionStart + Rate * 2 * 5, model.audioOutputStream.Position);
 			key(Keys.Right);
 			key(Keys.Right);
-			Assert.Equal(start_ + model.audioInfo.ActiveRegionLength - 2, model.audioOutputStream.Position);
+			Assert.Equal(regionStart + model.audioInfo.ActiveRegionLength - 2, model.audioOutputStream.Position);
 			key(Keys.Left);
-			Assert.Equal(start_ + model.audioInfo.ActiveRegionLength - 2 - Rate * 2 * 5, model.audioOutputStream.Position);
+			Assert.Equal(regionStart + model.audioInfo.ActiveRegionLength - 2 - Rate * 2 * 5, model.audioOutputStream.Position);
 		}
 
 		[Fact]
