@@ -40,6 +40,7 @@ namespace Un4seen.Bass
 
         class Channel
         {
+            public int Handle;
             public Decoder Decoder;
             public bool Decode;
             public long DecodePosition, PlayPosition; // in floats
@@ -95,7 +96,7 @@ namespace Un4seen.Bass
             if (decoder == null) return 0;
             lock (channels)
             {
-                channels[++lastHandle] = new Channel { Decoder = decoder, Decode = (flags & BASSFlag.BASS_STREAM_DECODE) != 0 };
+                channels[++lastHandle] = new Channel { Handle = lastHandle, Decoder = decoder, Decode = (flags & BASSFlag.BASS_STREAM_DECODE) != 0 };
                 return lastHandle;
             }
         }
@@ -308,10 +309,8 @@ namespace Un4seen.Bass
             try
             {
                 Marshal.Copy(block, 0, buffer, read);
-                int handle;
-                lock (channels) handle = channels.FirstOrDefault(pair => pair.Value == channel).Key;
                 foreach (var dsp in channel.Dsps.OrderByDescending(d => d.Priority).ToArray())
-                    dsp.Proc(dsp.Handle, handle, buffer, read * 4, dsp.User);
+                    dsp.Proc(dsp.Handle, channel.Handle, buffer, read * 4, dsp.User);
                 Marshal.Copy(buffer, block, 0, read);
             }
             finally

@@ -12,7 +12,6 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
         IntPtr context;
         int[] buffer;
         byte[] buffer8;
-        short[] buffer16;
         [DllImport("LibFlac")]
         static extern IntPtr FLAC__stream_encoder_new();
         [DllImport("LibFlac")]
@@ -56,17 +55,6 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
             }
             // The encoder counts frames per channel, so the interleaved length is divided by
             // channels.
-            FLAC__stream_encoder_process_interleaved(context, buffer, length / channels);
-        }
-        private void write(short[] data, int length)
-        {
-            if (context == IntPtr.Zero) return;
-            if (buffer == null || buffer.Length != length)
-                buffer = new int[length];
-            for (int i = 0; i < length; i++)
-            {
-                buffer[i] = data[i];
-            }
             FLAC__stream_encoder_process_interleaved(context, buffer, length / channels);
         }
 
