@@ -108,14 +108,16 @@ namespace Minolio.Tests {
 				Assert.Equal(signal(i / 2, 0), samples[i], bits == 8 ? 0.01 : 0.0005);
 		}
 
-		[Fact]
-		public void LoadsAnMp3() {
-			start(Path.Combine(Helpers.BinFolder, "data", "tone.mp3"));
-			Assert.Equal(44100, model.audioInfo.SampleRate);
-			Assert.Equal(1, model.audioInfo.Channels);
+		[Theory]
+		[InlineData("tone.mp3", 44100, 1)]
+		[InlineData("tone.ogg", 22050, 2)]
+		public void LoadsACompressedFile(string name, int sampleRate, int channels) {
+			start(Path.Combine(Helpers.BinFolder, "data", name));
+			Assert.Equal(sampleRate, model.audioInfo.SampleRate);
+			Assert.Equal(channels, model.audioInfo.Channels);
 			Assert.Equal(16, model.audioInfo.BitDepth);
 			Assert.InRange(model.audioInfo.Duration, 1.0, 1.1);
-			Assert.InRange(rms(read(model.audioFileStream, 22050, 4410)), 0.3, 0.4);
+			Assert.InRange(rms(read(model.audioFileStream, sampleRate / 2 * channels, 4410)), 0.3, 0.4);
 		}
 
 		[Fact]

@@ -1,6 +1,7 @@
 // Stand-in for the audio library Un4seen.Bass: the decoders behind its streams. WAV (PCM 8-32 bit,
-// IEEE float, extensible) and AIFF are read from the file as asked; MP3 (through NLayer) and FLAC
-// (through Debian's libFLAC) are decoded whole into memory when the stream is made.
+// IEEE float, extensible) and AIFF are read from the file as asked; MP3 (through NLayer), Ogg Vorbis
+// (through NVorbis) and FLAC (through Debian's libFLAC) are decoded whole into memory when the stream
+// is made.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,6 +39,8 @@ namespace Un4seen.Bass
                     decoder = new PcmDecoder(path, true);
                 else if (magic.StartsWith("ID3") || (head[0] == 0xFF && (head[1] & 0xE0) == 0xE0))
                     decoder = Mp3Decoder(path);
+                else if (magic == "OggS")
+                    decoder = OggDecoder(path);
             }
             catch (IOException)
             {
@@ -60,14 +63,23 @@ namespace Un4seen.Bass
         static Decoder Mp3Decoder(string path)
         {
             using (var mpeg = new NLayer.MpegFile(path))
-            {
-                var samples = new List<float>();
-                var block = new float[65536];
-                int read;
-                while ((read = mpeg.ReadSamples(block, 0, block.Length)) > 0)
-                    for (int i = 0; i < read; i++) samples.Add(block[i]);
-                return new MemoryDecoder(samples.ToArray(), mpeg.SampleRate, mpeg.Channels, 0);
-            }
+                return new MemoryDecoder(ReadAll(mpeg.ReadSamples), mpeg.SampleRate, mpeg.Channels, 0);
+        }
+
+        static Decoder OggDecoder(string path)
+        {
+            using (var vorbis = new NVorbis.VorbisReader(path))
+                return new MemoryDecoder(ReadAll(vorbis.ReadSamples), vorbis.SampleRate, vorbis.Channels, 0);
+        }
+
+        static float[] ReadAll(Func<float[], int, int, int> read)
+        {
+            var samples = new List<float>();
+            var block = new float[65536];
+            int count;
+            while ((count = read(block, 0, block.Length)) > 0)
+                for (int i = 0; i < count; i++) samples.Add(block[i]);
+            return samples.ToArray();
         }
     }
 
