@@ -44,8 +44,8 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
         }
 
         /// <summary>
-        /// A zero original resolution is reported as 16 for mp3 and ogg and 0 otherwise. A 0 then fails
-        /// the bit-depth check in the constructor.
+        /// A zero original resolution is reported as 16 for mp3, mp2, mp1 and ogg and 0 otherwise. A 0
+        /// then fails the bit-depth check in the constructor.
         /// </summary>
         public int BitDepth
         {
@@ -53,7 +53,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
             {
                 if (tags.channelinfo.origres == 0)
                 {
-                    if (Format == "mp3" || Format == "ogg") return 16;
+                    if (Format == "mp3" || Format == "mp2" || Format == "mp1" || Format == "ogg") return 16;
                     return 0;
                 }
                 return tags.channelinfo.origres;
