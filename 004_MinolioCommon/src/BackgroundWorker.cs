@@ -31,10 +31,9 @@ namespace Minolio.Common {
 			if (!IsBusy) {
 				thread = new Thread(threadTarget);
 				thread.Name = name;
-				thread.Start(parameters);
-				// Set after Start, so a fast worker can still see the previous run's abort flag
-				// for a moment.
+				// Cleared before Start, so the new worker never sees the previous run's abort flag.
 				aborting = false;
+				thread.Start(parameters);
 			} else
 				throw new Exception(string.Format("Can't run {0} worker (thread state - {1})", name, thread.ThreadState));
 		}

@@ -76,22 +76,22 @@ namespace Minolio.Common {
 					e2.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
 					// Alpha 1 maps to 200 of 255, so the colored overlay never becomes fully
 					// opaque.
-					e2.Graphics.FillRectangle(new SolidBrush(Color.FromArgb((int)(backColorAlpha * 200), color)), e2.ClipRectangle);
+					using (var brush = new SolidBrush(Color.FromArgb((int)(backColorAlpha * 200), color)))
+						e2.Graphics.FillRectangle(brush, e2.ClipRectangle);
 					e2.Graphics.DrawString(company, middleFont, Brushes.White, 15, 15);
 					e2.Graphics.DrawString(product, bigFont, Brushes.White, 15, 70);
 					string ver = version;
 					SizeF verSize = e2.Graphics.MeasureString(ver, littleFont);
 					// The version is right-aligned 30 pixels from the edge and the white rule is
 					// split around it, with 15 pixels drawn after it.
-					PointF verPt = new PointF(e2.ClipRectangle.Width - 30 - verSize.Width, 120);
+					PointF verPt = new PointF(body.ClientSize.Width - 30 - verSize.Width, 120);
 					e2.Graphics.DrawString(ver, littleFont, Brushes.White, verPt.X, 115);
 					e2.Graphics.FillRectangle(Brushes.White, 10, 120, verPt.X - 10, 3);
 					e2.Graphics.FillRectangle(Brushes.White, verPt.X + verSize.Width, 120, 15, 3);
 					// Far line alignment places the about text at the bottom of its 100-pixel box.
 					e2.Graphics.DrawString(about, littleFont, Brushes.White, new RectangleF(15, 130, 450, 100), stringFormat);
-					// Drawing from ClipRectangle assumes the whole control is repainted, which
-					// Refresh gives.
-					e2.Graphics.DrawRectangle(Pens.White, 0, 0, e2.ClipRectangle.Width - 1, e2.ClipRectangle.Height - 1);
+					// Layout and border follow the whole control, not the clip, which may be only a part.
+					e2.Graphics.DrawRectangle(Pens.White, 0, 0, body.ClientSize.Width - 1, body.ClientSize.Height - 1);
 				};
 
 				updater.Start();

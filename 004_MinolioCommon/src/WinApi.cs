@@ -18,7 +18,7 @@ namespace Minolio.Common {
 			/// </summary>
 			public struct SHFILEINFO {
 				public IntPtr hIcon;
-				public IntPtr iIcon;
+				public int iIcon;
 				public uint dwAttributes;
 
 				[MarshalAsAttribute(UnmanagedType.ByValTStr, SizeConst = 260)]
