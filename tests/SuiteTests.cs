@@ -42,6 +42,15 @@ namespace Minolio.Tests {
 			Assert.Equal("", launched("EdicTimeline.exe"));
 		}
 
+		[Fact]
+		public void AFailedLaunchShowsTheErrorMessage() {
+			// Without the Timeline the launch fails, and the error message waits.
+			File.Delete(Path.Combine(folder, "EdicTimeline.exe"));
+			var failing = suite("");
+			Assert.False(failing.WaitForExit(6000));
+			failing.Kill();
+		}
+
 		/// <summary>
 		/// The vendor's version file comes through a proxy on this machine.
 		/// </summary>

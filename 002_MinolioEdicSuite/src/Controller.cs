@@ -60,10 +60,10 @@ namespace Minolio.EdicSuite {
 			}
 		}
 
-		public void applicationGotUnhandledException(Exception e) {
+		public static void applicationGotUnhandledException(Exception e) {
 			// The error is shown, then the process is killed so no further code runs after an
 			// unhandled exception.
-			Program.view.ShowError(Program.resources.localizedStrings["M_UnhandledException"]);
+			View.ShowError(Program.resources.localizedStrings["M_UnhandledException"]);
 			Process.GetCurrentProcess().Kill();
 		}
 	}

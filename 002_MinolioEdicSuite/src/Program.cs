@@ -26,14 +26,14 @@ namespace Minolio.EdicSuite {
 			Application.SetCompatibleTextRenderingDefault(false);
 
 			// Exceptions on the UI thread and on other threads both go to the same controller
-			// handler, each logged first.
+			// handler, each logged first; it is static, as they come while the controller is built.
 			Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs e) {
 				log.Error(e.Exception);
-				controller.applicationGotUnhandledException(e.Exception);
+				Controller.applicationGotUnhandledException(e.Exception);
 			};
 			AppDomain.CurrentDomain.UnhandledException += delegate(object sender, UnhandledExceptionEventArgs e) {
 				log.Error((Exception)e.ExceptionObject);
-				controller.applicationGotUnhandledException((Exception)e.ExceptionObject);
+				Controller.applicationGotUnhandledException((Exception)e.ExceptionObject);
 			};
 
 			// The order matters: the instance check must exist before Controller reads it, and

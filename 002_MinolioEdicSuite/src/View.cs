@@ -24,7 +24,7 @@ namespace Minolio.EdicSuite {
 			return MessageBox.Show(message, Program.resources.localizedStrings["V_Warning"], MessageBoxButtons.OK, MessageBoxIcon.Warning);
 		}
 
-		public DialogResult ShowError(String message) {
+		public static DialogResult ShowError(String message) {
 			return MessageBox.Show(message, Program.resources.localizedStrings["V_Error"], MessageBoxButtons.OK, MessageBoxIcon.Stop);
 		}
 
