@@ -152,6 +152,13 @@ namespace Minolio.Tests {
 			Assert.True(Helpers.Pump(() => listed().SequenceEqual(new[] { renamed })));
 			File.Delete(renamed);
 			Assert.True(Helpers.Pump(() => listed().Length == 0));
+			// A recorder writes its file under a temporary name first, then renames it (mv
+			// renames, where Mono's File.Move links the new name and unlinks the old).
+			string temporary = recording("written.tmp", DateTime.Now), fromTemporary = Path.Combine(folder, "written.wav");
+			System.Diagnostics.Process.Start("mv", "\"" + temporary + "\" \"" + fromTemporary + "\"").WaitForExit();
+			Assert.True(Helpers.Pump(() => listed().SequenceEqual(new[] { fromTemporary })));
+			File.Delete(fromTemporary);
+			Assert.True(Helpers.Pump(() => listed().Length == 0));
 
 			string inFolder = recording("day/rec.wav", DateTime.Now);
 			Assert.True(Helpers.Pump(() => listed().SequenceEqual(new[] { inFolder })));

@@ -467,6 +467,7 @@ namespace Minolio.EdicTimeline
       foreach (string key in itemsToRemove)
       {
         Program.model.items.Remove(key);
+        Program.view.listView.Items.RemoveByKey(key);
       }
 
       bool groupsAdded = false;

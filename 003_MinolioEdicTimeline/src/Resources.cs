@@ -31,6 +31,8 @@ namespace Minolio.EdicTimeline {
             } catch (Exception ex) {
                 Program.log.Warn(string.Format("Can't get app icon"), ex);
             }
+            // As above, the application icon stands in when shell32 yields no icon.
+            wavFileIcon = applicationIcon;
             try {
                 IntPtr icon = WinApi.Shell32.ExtractIcon(System.IntPtr.Zero, "shell32.dll", 116);
                 if (icon != System.IntPtr.Zero) {

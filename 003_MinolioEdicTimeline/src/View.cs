@@ -83,7 +83,7 @@ namespace Minolio.EdicTimeline
         catch (Exception exception)
         {
           Program.log.Info(stackTrace);
-          throw exception;
+          throw;
         }
       }));
     }

@@ -127,8 +127,12 @@ namespace Minolio.EdicTimeline {
                                     break;
                             }
                         } else if (isDirectory == false) {
-                            // Only .wav files are tracked; the check ignores case.
-                            if (Path.GetExtension(e.FullPath).ToLower() != ".wav") return;
+                            // Only .wav files are tracked; the check ignores case. A listed
+                            // recording renamed to another extension leaves the list.
+                            if (Path.GetExtension(e.FullPath).ToLower() != ".wav") {
+                                if (e is RenamedEventArgs && fileList.Remove(((RenamedEventArgs)e).OldFullPath)) OnGotFileSystemEvent(this, new ModelEvent(EventType.FileRemoved, new FileInfo(((RenamedEventArgs)e).OldFullPath)));
+                                return;
+                            }
                             commit(sender, e);
                         }
                     } else if (sender == Program.model.fileSearcher) {
@@ -162,13 +166,19 @@ namespace Minolio.EdicTimeline {
                         fileInfo.creationTime = Program.model.getOriginationDate(e.FullPath, out exception);
                         if (fileInfo.creationTime != null) OnGotFileSystemEvent(this, new ModelEvent(EventType.FileChanged, fileInfo));
                         else if (exception is IOException) OnGotFileSystemEvent(this, new ModelEvent(EventType.FileChanged, fileInfo));
-                        else OnGotFileSystemEvent(this, new ModelEvent(EventType.FileRemoved, fileInfo));
+                        else {
+                            fileList.Remove(fileInfo.path);
+                            OnGotFileSystemEvent(this, new ModelEvent(EventType.FileRemoved, fileInfo));
+                        }
                         break;
                     case WatcherChangeTypes.Deleted:
                         fileList.Remove(fileInfo.path);
                         OnGotFileSystemEvent(this, new ModelEvent(EventType.FileRemoved, fileInfo));
                         break;
                     case WatcherChangeTypes.Renamed:
+                        // A file renamed from a path that isn't listed, such as a recorder's
+                        // temporary file, is a new recording.
+                        if (!fileList.Contains(((RenamedEventArgs)e).OldFullPath)) goto case WatcherChangeTypes.Created;
                         fileInfo.oldPath = ((RenamedEventArgs)e).OldFullPath;
                         // A rename replaces the old entry with the new path in the list and is
                         // reported as one event.
@@ -306,9 +316,10 @@ namespace Minolio.EdicTimeline {
                                     originationDate = new DateTime(year, month, day, hour, minute, second);
                                 } catch {}
                                 // Moves to the end of the chunk: 338 bytes were already consumed,
-                                // e.g. a 400-byte chunk skips 62 more.
-                                reader.BaseStream.Position += length - 338;
-                            } else reader.BaseStream.Position += length;
+                                // e.g. a 400-byte chunk skips 62 more. An odd-sized chunk is
+                                // followed by a pad byte.
+                                reader.BaseStream.Position += length - 338 + (length & 1);
+                            } else reader.BaseStream.Position += length + (length & 1);
                         }
                     }
                 }
@@ -333,6 +344,7 @@ namespace Minolio.EdicTimeline {
             if (!disposed && !disposing) {
                 // Set first so a second call during disposal returns at once.
                 disposing = true;
+                fileSystemNotifier.EnableRaisingEvents = false;
                 fileSearcher.Abort();
                 loop.Abort();
                 Program.resources.fileList.Clear();
