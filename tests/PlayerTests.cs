@@ -261,6 +261,18 @@ namespace Minolio.Tests {
 		}
 
 		[Fact]
+		public void PeaksCoverAShortRegionAndOnePastTheEnd() {
+			// Between one and two screen widths of frames, then a region twice as long as the file.
+			foreach (long length in new long[] { SystemInformation.PrimaryMonitorSize.Width * 3, Rate * 2 * 4 }) {
+				start(recording("short.wav", 2, Helpers.Tone(Rate, 0.5)), 0, length);
+				model.peaksBuilder.RunAsync();
+				waitForWorkers();
+				Assert.Equal(0.5, model.peaksBuilder.Peaks[0].Where((value, i) => i % 2 == 1).Max(), 0.01);
+				Dispose();
+			}
+		}
+
+		[Fact]
 		public void LongSelectionOpensItsRegionInANewPlayer() {
 			string path = recording("select.wav", 10, Helpers.Tone(Rate, 0.3));
 			start(path);
@@ -372,6 +384,41 @@ namespace Minolio.Tests {
 			}
 		}
 
+		[Theory]
+		[InlineData(8)]
+		[InlineData(16)]
+		public void SavedSamplesPastFullScaleAreClipped(int bits) {
+			start();
+			string path = Path.Combine(folder, "loud.wav");
+			var writer = new WavWriter(path, 1, Rate, bits);
+			writer.Write(new[] { 1.02f, -1.02f }, 2);
+			writer.Dispose();
+			using (var saved = new AudioFileStream(path)) {
+				var samples = read(saved, 0, 2);
+				Assert.Equal(1, samples[0], 0.01);
+				Assert.Equal(-1, samples[1], 0.01);
+			}
+		}
+
+		[Fact]
+		public void AFailedSaveClosesItsFileAndARefusedOneKeepsTheOldFile() {
+			start(recording("failing.wav", 3, Helpers.Tone(Rate, 0.3)));
+			var save = typeof(Player.Model.AudioWriter).GetMethod("backgroundWork", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			string output = view.fileDialogs.saveFileDialog.FileName = Path.Combine(folder, "failed.wav");
+			AudioStream.GotDataEventHandler failing = (data, length) => { throw new IOException("disk full"); };
+			model.audioFileStream.GotData += failing;
+			var error = Assert.Throws<System.Reflection.TargetInvocationException>(() => save.Invoke(model.audioWriter, new object[] { new object[] { output } }));
+			Assert.IsType<IOException>(error.InnerException);
+			File.Open(output, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+			model.audioFileStream.GotData -= failing;
+
+			string old = view.fileDialogs.saveFileDialog.FileName = Path.Combine(folder, "old.mp3");
+			File.WriteAllText(old, "kept");
+			error = Assert.Throws<System.Reflection.TargetInvocationException>(() => save.Invoke(model.audioWriter, new object[] { new object[] { old } }));
+			Assert.IsType<Player.FileFormatIsNotSupportedException>(error.InnerException);
+			Assert.Equal("kept", File.ReadAllText(old));
+		}
+
 		[Fact]
 		public void PropertiesDescribeTheFile() {
 			var date = new DateTime(2026, 12, 13, 10, 15, 0);
@@ -422,6 +469,11 @@ namespace Minolio.Tests {
 			var data = new float[] { 0.5f, 0.2f, 0.25f, 0.1f, -0.5f, 0.3f, 0.1f, 0.1f };
 			dc.ProcessData(data, data.Length, 0);
 			Assert.Equal(new[] { 0.5f, 0f, 0.25f, 0f, -0.5f, 0f, 0.1f, 0f }, data);
+			// At 90 degrees the first channel is delayed by a fraction of a frame.
+			var delay = new DC(info, model.audioFileStream) { Enable = true, Alpha = 90 };
+			data = new float[] { 0.5f, 0.2f, 0.25f, 0.1f, -0.5f, 0.3f, 0.1f, 0.1f };
+			delay.ProcessData(data, data.Length, 0);
+			Assert.Equal(0.25 + Rate / 27500.0 * (0.5 - 0.25), data[2], 4);
 
 			var reading = new BufferedReading(info, model.audioFileStream);
 			reading.Init(4096, 512);
@@ -432,6 +484,11 @@ namespace Minolio.Tests {
 			model.audioFileStream.Position = info.Length - 100;
 			Assert.Equal(100, reading.ReadData(block, 1000));
 			Assert.Equal(0, reading.ReadData(block, 1000));
+			var nearStart = new BufferedReading(info, model.audioFileStream);
+			nearStart.Init(4096, 512);
+			model.audioFileStream.Position = 100;
+			nearStart.ReadData(block, 1000);
+			Assert.Equal(0.5 * Math.Sin(2 * Math.PI * 440 * 51 / Rate), block[2], 0.0001);
 
 			var profile = new NoiseProfile(1);
 			var hum = Enumerable.Range(0, 2048).Select(i => (float)Math.Sin(2 * Math.PI * 64 * i / 2048)).ToArray();

@@ -382,9 +382,9 @@ namespace Minolio.EdicPlayer {
                     throw new InsufficientDiskSpaceException(String.Format("Insufficient disk space (free space - {0} Bytes, needed space - {1} Bytes)", availableFreeSpace, bytesNeeded));
                 }
 
-                // Any existing file at the path is removed before the format is checked, so an
-                // unsupported extension still deletes it.
-                if (File.Exists(outputFilePath)) {
+                // An existing file at the path is removed only for a format that can be written,
+                // so an unsupported extension leaves it in place.
+                if (File.Exists(outputFilePath) && (Path.GetExtension(outputFilePath).ToLower() == ".wav" || Path.GetExtension(outputFilePath).ToLower() == ".flac")) {
                     File.Delete(outputFilePath);
                 }
                 progress = 0;
@@ -403,41 +403,44 @@ namespace Minolio.EdicPlayer {
                         throw new FileFormatIsNotSupportedException(String.Format("Can't save \"{0}\" file. Extension \"{1}\" is unknown.", outputFilePath, Path.GetExtension(outputFilePath).ToLower()), null);
                 }
 
-                audioStream.Position = startPosition;
-                for (int i = 0; i < length; ) {
-                    if (Aborting) {
-                        writer.Dispose();
-                        return;
-                    }
-                    // One second of interleaved source samples per read.
-                    float[] data = new float[info.SampleRate * info.Channels];
-                    int dataLength = audioStream.GetData(data, data.Length);
-                    if (dataLength == 0) break;
-                    // Trims the last read so no more than the region length is written.
-                    if (i + dataLength >= length) {
-                        dataLength = (int)(length - i);
-                    }
-                    if (dataLength <= 0) break;
-                    // Channel reduction keeps only the first source channel, or the first two when
-                    // the output is stereo.
-                    if (info.Channels != info.OutputChannels) {
-                        float[] outputData = new float[info.SampleRate * info.OutputChannels];
-                        for (int sample = 0; sample < dataLength; sample += info.Channels) {
-                            int outputDataIndex = sample / info.Channels * info.OutputChannels;
-                            outputData[outputDataIndex] = data[sample];
-                            if (info.OutputChannels == 2) {
-                                outputData[outputDataIndex + 1] = data[sample + 1];
-                            }
+                // The writer is closed however the loop ends, so a failed write leaves no open file.
+                try {
+                    audioStream.Position = startPosition;
+                    for (int i = 0; i < length; ) {
+                        if (Aborting) {
+                            writer.Dispose();
+                            return;
                         }
-                        writer.Write(outputData, dataLength / info.Channels * info.OutputChannels);
-                    } else {
-                        writer.Write(data, dataLength);
+                        // One second of interleaved source samples per read.
+                        float[] data = new float[info.SampleRate * info.Channels];
+                        int dataLength = audioStream.GetData(data, data.Length);
+                        if (dataLength == 0) break;
+                        // Trims the last read so no more than the region length is written.
+                        if (i + dataLength >= length) {
+                            dataLength = (int)(length - i);
+                        }
+                        if (dataLength <= 0) break;
+                        // Channel reduction keeps only the first source channel, or the first two when
+                        // the output is stereo.
+                        if (info.Channels != info.OutputChannels) {
+                            float[] outputData = new float[info.SampleRate * info.OutputChannels];
+                            for (int sample = 0; sample < dataLength; sample += info.Channels) {
+                                int outputDataIndex = sample / info.Channels * info.OutputChannels;
+                                outputData[outputDataIndex] = data[sample];
+                                if (info.OutputChannels == 2) {
+                                    outputData[outputDataIndex + 1] = data[sample + 1];
+                                }
+                            }
+                            writer.Write(outputData, dataLength / info.Channels * info.OutputChannels);
+                        } else {
+                            writer.Write(data, dataLength);
+                        }
+                        i += dataLength;
+                        progress = (int)Math.Round(((float)(audioStream.Position - info.ActiveRegionIndex) / (float)info.ActiveRegionLength) * 100);
                     }
-                    i += dataLength;
-                    progress = (int)Math.Round(((float)(audioStream.Position - info.ActiveRegionIndex) / (float)info.ActiveRegionLength) * 100);
+                } finally {
+                    writer.Dispose();
                 }
-
-                writer.Dispose();
             }
         }
 
@@ -477,10 +480,10 @@ namespace Minolio.EdicPlayer {
                 int peakSize = info.Channels;
                 int width = SystemInformation.PrimaryMonitorSize.Width;
                 // For long regions, about two peaks per screen pixel, rounded down to whole
-                // frames. Example: 1920 px, stereo, 8 000 000 frames gives 8000000 / 3840 = 2083
-                // frames, so peakSize is 4166 samples.
+                // frames but at least one. Example: 1920 px, stereo, 8 000 000 frames gives
+                // 8000000 / 3840 = 2083 frames, so peakSize is 4166 samples.
                 if (length / info.Channels > width) {
-                    peakSize = (int)(length / info.Channels / (width * 2) * info.Channels);
+                    peakSize = (int)(Math.Max(1, length / info.Channels / (width * 2)) * info.Channels);
                 }
                 int numberOfPeaks = (int)Math.Ceiling((double)length / (double)peakSize);
                 for (int c = 0; c < info.OutputChannels; c++) {
@@ -507,9 +510,10 @@ namespace Minolio.EdicPlayer {
                         if (remainedDataLength < dataLength) {
                             dataLength = remainedDataLength;
                         }
-                        // A short read shrinks the count; when the stream returns nothing, this
-                        // loop no longer shrinks and does not end.
+                        // A short read shrinks the count; when the stream returns nothing, as past
+                        // its end, the rest of this peak stays unread.
                         dataLength = audioStream.GetData(data, dataLength);
+                        if (dataLength == 0) break;
 
                         for (int c = 0; c < Peaks.Count; c++) {
                             // Reads only the first OutputChannels channels of each interleaved

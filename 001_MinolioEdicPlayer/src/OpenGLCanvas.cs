@@ -152,12 +152,9 @@ namespace Minolio.EdicPlayer {
 				if(hRC != IntPtr.Zero)
 					wglDeleteContext(hRC);
 
-				if(hDC != IntPtr.Zero) {
-					if(this.TopLevelControl != null)
-						ReleaseDC(this.TopLevelControl.Handle, hDC);
-					else
-						ReleaseDC(this.Handle, hDC);
-				}
+				// The DC came from this control's own window, so it is released against it.
+				if(hDC != IntPtr.Zero)
+					ReleaseDC(this.Handle, hDC);
 
 				disposed = true;
 				hDC = hRC = IntPtr.Zero;
@@ -216,7 +213,7 @@ namespace Minolio.EdicPlayer {
 			glClearColor((float)backColor.R / 255, (float)backColor.G / 255, (float)backColor.B / 255, (float)backColor.A / 255);
 			glClear(0x00004000 /* GL_COLOR_BUFFER_BIT */ | 0x00000100 /* GL_DEPTH_BUFFER_BIT */);
 
-			glMatrixMode(0x0DD2);
+			glMatrixMode(0x1700); // GL_MODELVIEW
 			glLoadIdentity();
 		}
 

@@ -336,6 +336,9 @@ namespace Minolio.EdicPlayer {
 
 		protected override void OnMouseUp(MouseEventArgs e) {
 			base.OnMouseUp(e);
+			// Only the release of a left press ends a drag.
+			if(e.Button != MouseButtons.Left)
+				return;
 			Capture = false;
 			OnValueChanged();
 			OnValueChangingByMouse();

@@ -424,8 +424,9 @@ namespace Minolio.EdicPlayer
                     {
                         // Each float[] holds interleaved pairs per column, so x runs from 0 at the
                         // first pair to 1 at the last. Example: 6 floats give columns at 0, 0.5
-                        // and 1. The array length is expected to be even.
-                        currentPos = (float)i / (peaks[j].Length - 2);
+                        // and 1, and a single pair sits at 0. The array length is expected to be
+                        // even.
+                        currentPos = peaks[j].Length > 2 ? (float)i / (peaks[j].Length - 2) : 0;
                         if (currentPos >= selectionStart && currentPos <= selectionStop)
                             SetPenColor(SelectedWaveColor);
                         else

@@ -50,7 +50,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
 
             float[] data = new float[dataLength];
             Marshal.Copy(buffer, data, 0, dataLength);
-            GetData(data, dataLength, streamPosition);
+            OnGetData(data, dataLength, streamPosition);
             // Copies the possibly modified samples back into the native buffer that BASS will
             // play.
             Marshal.Copy(data, 0, buffer, dataLength);

@@ -224,12 +224,12 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
                                     // ignored
                                 }
                                 // Moves past the rest of the chunk: 320 + 18 bytes have already
-                                // been consumed.
-                                r.BaseStream.Position += size - 338;
+                                // been consumed. An odd-sized chunk is followed by a pad byte.
+                                r.BaseStream.Position += size - 338 + (size & 1);
                                 continue;
                             }
                             // skip chunk
-                            r.BaseStream.Position += size;
+                            r.BaseStream.Position += size + (size & 1);
                         }
                     }
                 }

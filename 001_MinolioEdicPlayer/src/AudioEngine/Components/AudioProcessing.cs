@@ -52,7 +52,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
             if (audioStream.GetType() == typeof(AudioOutputStream) && info.Channels > 1)
             {
                 if (DC.Enable || Mixer.Enable)
-                    for (int i = 0; i < data.Length; i += info.Channels)
+                    for (int i = 0; i + info.Channels <= dataLength; i += info.Channels)
                         data[i + 1] = data[i];
             }
         }

@@ -89,16 +89,15 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
 
                 int zc = 0;
                 // Near the file start the position is negative. Data is shifted right by the
-                // padding and the front is filled with zeros, so indexes still match stream
-                // positions. Example: at position -2048 with padding 2048, buffer[0..2047] are
-                // zeros.
+                // part before the start and the front is filled with zeros, so indexes still match
+                // stream positions. Example: at position -2048, buffer[0..2047] are zeros.
                 if (bufferDataPosition < 0)
                     for (int i = bufferDataLength - 1; i >= 0; i--)
                     {
-                        if (i >= bufferPadding)
+                        if (i >= -bufferDataPosition)
                         {
-                            buffer[i] = buffer[i - bufferPadding];
-                            if (bufferDataLength - i <= bufferPadding) zc++;
+                            buffer[i] = buffer[i + bufferDataPosition];
+                            if (bufferDataLength - i <= -bufferDataPosition) zc++;
                         }
                         else
                             buffer[i] = 0.0f;

@@ -138,7 +138,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
             Array.Copy(buffer32, 0, data, 0, length);
 
             //Minimization of stereo differences.
-            for (int streamPos = 0; streamPos < data.Length; streamPos += info.Channels)
+            for (int streamPos = 0; streamPos + info.Channels <= length; streamPos += info.Channels)
             {
                 for (int i = 1; i < info.Channels; i++)
                 {
@@ -242,10 +242,10 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
                     //kBlock chunk
                     for (int i = 0; i < blocksCount - 1; i++)
                     {
-                        short newBlockData = (short)Math.Round(kBlock * (data[(i + 1) * channels + channel] - data[i * channels + channel]));
+                        float newBlockData = (float)(kBlock * (data[(i + 1) * channels + channel] - data[i * channels + channel]));
                         data[i * channels + channel] += newBlockData;
                     }
-                    short lastBlockData = (short)Math.Round(kBlock * (lastBlock32[channel] - data[(blocksCount - 1) * channels + channel]));
+                    float lastBlockData = (float)(kBlock * (lastBlock32[channel] - data[(blocksCount - 1) * channels + channel]));
                     data[(blocksCount - 1) * channels + channel] += lastBlockData;
 
                 }
@@ -279,9 +279,9 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
                     lastBlock32[channel] = data[(blocksCount - 1) * channels + channel];
                     //biggest chunk with static start position
                     for (int i = blocksCount - 1; i > 0; i--)
-                        data[i * channels + channel] += (short)Math.Round(kBlock * (data[(i - 1) * channels + channel] - data[i * channels + channel]));
+                        data[i * channels + channel] += (float)(kBlock * (data[(i - 1) * channels + channel] - data[i * channels + channel]));
 
-                    data[channel] += (short)Math.Round(kBlock * (prevBlock32[channel] - data[channel]));
+                    data[channel] += (float)(kBlock * (prevBlock32[channel] - data[channel]));
                 }
             }
         }

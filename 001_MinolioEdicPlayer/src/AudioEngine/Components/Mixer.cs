@@ -23,7 +23,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
 
             int iDataIndex = 0;
 
-            while (iDataIndex < data.Length)
+            while (iDataIndex + info.Channels <= dataLength)
             {
                 float fSum = 0;
 

@@ -43,7 +43,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
                     buffer8 = new byte[length];
                 for (int i = 0; i < length; i++)
                 {
-                    buffer8[i] = (byte)((data[i] + 1) / 2 * 255);
+                    buffer8[i] = (byte)((Math.Max(-1f, Math.Min(1f, data[i])) + 1) / 2 * 255);
                 }
                 write(buffer8, length);
             }
@@ -53,7 +53,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
                     buffer16 = new short[length];
                 for (int i = 0; i < length; i++)
                 {
-                    buffer16[i] = (short)(data[i] * 32767);
+                    buffer16[i] = (short)(Math.Max(-1f, Math.Min(1f, data[i])) * 32767);
                 }
                 write(buffer16, length);
             }
