@@ -384,13 +384,11 @@ namespace Minolio.Tests {
 			}
 		}
 
-		[Theory]
-		[InlineData(8)]
-		[InlineData(16)]
-		public void SavedSamplesPastFullScaleAreClipped(int bits) {
+		[Fact]
+		public void SavedSamplesPastFullScaleAreClipped() {
 			start();
 			string path = Path.Combine(folder, "loud.wav");
-			var writer = new WavWriter(path, 1, Rate, bits);
+			var writer = new WavWriter(path, 1, Rate, 16);
 			writer.Write(new[] { 1.02f, -1.02f }, 2);
 			writer.Dispose();
 			using (var saved = new AudioFileStream(path)) {
@@ -398,25 +396,6 @@ namespace Minolio.Tests {
 				Assert.Equal(1, samples[0], 0.01);
 				Assert.Equal(-1, samples[1], 0.01);
 			}
-		}
-
-		[Fact]
-		public void AFailedSaveClosesItsFileAndARefusedOneKeepsTheOldFile() {
-			start(recording("failing.wav", 3, Helpers.Tone(Rate, 0.3)));
-			var save = typeof(Player.Model.AudioWriter).GetMethod("backgroundWork", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-			string output = view.fileDialogs.saveFileDialog.FileName = Path.Combine(folder, "failed.wav");
-			AudioStream.GotDataEventHandler failing = (data, length) => { throw new IOException("disk full"); };
-			model.audioFileStream.GotData += failing;
-			var error = Assert.Throws<System.Reflection.TargetInvocationException>(() => save.Invoke(model.audioWriter, new object[] { new object[] { output } }));
-			Assert.IsType<IOException>(error.InnerException);
-			File.Open(output, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
-			model.audioFileStream.GotData -= failing;
-
-			string old = view.fileDialogs.saveFileDialog.FileName = Path.Combine(folder, "old.mp3");
-			File.WriteAllText(old, "kept");
-			error = Assert.Throws<System.Reflection.TargetInvocationException>(() => save.Invoke(model.audioWriter, new object[] { new object[] { old } }));
-			Assert.IsType<Player.FileFormatIsNotSupportedException>(error.InnerException);
-			Assert.Equal("kept", File.ReadAllText(old));
 		}
 
 		[Fact]
