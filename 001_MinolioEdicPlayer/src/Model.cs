@@ -408,7 +408,6 @@ namespace Minolio.EdicPlayer {
                     audioStream.Position = startPosition;
                     for (int i = 0; i < length; ) {
                         if (Aborting) {
-                            writer.Dispose();
                             return;
                         }
                         // One second of interleaved source samples per read.

@@ -130,7 +130,8 @@ namespace Minolio.EdicTimeline {
                             // Only .wav files are tracked; the check ignores case. A listed
                             // recording renamed to another extension leaves the list.
                             if (Path.GetExtension(e.FullPath).ToLower() != ".wav") {
-                                if (e is RenamedEventArgs && fileList.Remove(((RenamedEventArgs)e).OldFullPath)) OnGotFileSystemEvent(this, new ModelEvent(EventType.FileRemoved, new FileInfo(((RenamedEventArgs)e).OldFullPath)));
+                                string oldPath = e is RenamedEventArgs ? ((RenamedEventArgs)e).OldFullPath : null;
+                                if (fileList.Contains(oldPath)) commit(sender, new FileSystemEventArgs(WatcherChangeTypes.Deleted, Path.GetDirectoryName(oldPath), Path.GetFileName(oldPath)));
                                 return;
                             }
                             commit(sender, e);
@@ -166,10 +167,7 @@ namespace Minolio.EdicTimeline {
                         fileInfo.creationTime = Program.model.getOriginationDate(e.FullPath, out exception);
                         if (fileInfo.creationTime != null) OnGotFileSystemEvent(this, new ModelEvent(EventType.FileChanged, fileInfo));
                         else if (exception is IOException) OnGotFileSystemEvent(this, new ModelEvent(EventType.FileChanged, fileInfo));
-                        else {
-                            fileList.Remove(fileInfo.path);
-                            OnGotFileSystemEvent(this, new ModelEvent(EventType.FileRemoved, fileInfo));
-                        }
+                        else goto case WatcherChangeTypes.Deleted;
                         break;
                     case WatcherChangeTypes.Deleted:
                         fileList.Remove(fileInfo.path);
