@@ -478,7 +478,7 @@ namespace Minolio.Tests {
 			Assert.False(profile.NoiseProfileExist);
 			Assert.All(profile.NoiseProfileData[0], x => Assert.Equal(0f, x));
 
-			var fft = new MindFuckedFFT(2048);
+			var fft = new FFT(2048);
 			var real = new float[2048];
 			var imag = new float[2048];
 			var back = new float[2048];

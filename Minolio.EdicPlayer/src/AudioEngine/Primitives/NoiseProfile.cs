@@ -11,7 +11,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Primitives {
 		int freqCount;
 		float[] window;
 		float[] power;
-		MindFuckedFFT fft;
+		FFT fft;
 
 		int noiseProfileMainCounter = 0;
 		List<float[]> noiseProfileSums;
@@ -40,7 +40,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Primitives {
 			window = new float[WinSize];
 			power = new float[freqCount];
 
-			fft = new MindFuckedFFT(WinSize);
+			fft = new FFT(WinSize);
 
 			noiseProfileSums = new List<float[]>();
 			noiseProfileCounters = new List<int[]>();

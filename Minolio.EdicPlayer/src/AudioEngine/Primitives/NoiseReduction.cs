@@ -9,7 +9,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Primitives {
 		int freqCount;
 		float[] window;
 		float[] power;
-		MindFuckedFFT fft;
+		FFT fft;
 
 		float[] smoothing;
 		float[] inr;
@@ -27,7 +27,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Primitives {
 			window = new float[WinSize];
 			power = new float[freqCount];
 
-			fft = new MindFuckedFFT(WinSize);
+			fft = new FFT(WinSize);
 
 			smoothing = new float[freqCount];
 

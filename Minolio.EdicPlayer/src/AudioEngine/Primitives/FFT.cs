@@ -5,7 +5,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Primitives {
 	/// Radix-2 FFT of one power-of-two size. The forward transform is unscaled and the inverse is
 	/// scaled by 1/N, so inverse(forward(x)) gives x back.
 	/// </summary>
-	class MindFuckedFFT {
+	class FFT {
 		readonly int size;
 		readonly int[] bitReversed;
 		readonly double[] cosTable;
@@ -13,7 +13,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Primitives {
 		readonly float[] realBuffer;
 		readonly float[] imagBuffer;
 
-		public MindFuckedFFT(int size) {
+		public FFT(int size) {
 			this.size = size;
 
 			int bits = 0;
