@@ -80,12 +80,11 @@ namespace Minolio.Common {
 						e2.Graphics.FillRectangle(brush, e2.ClipRectangle);
 					e2.Graphics.DrawString(company, middleFont, Brushes.White, 15, 15);
 					e2.Graphics.DrawString(product, bigFont, Brushes.White, 15, 70);
-					string ver = version;
-					SizeF verSize = e2.Graphics.MeasureString(ver, littleFont);
+					SizeF verSize = e2.Graphics.MeasureString(version, littleFont);
 					// The version is right-aligned 30 pixels from the edge and the white rule is
 					// split around it, with 15 pixels drawn after it.
 					PointF verPt = new PointF(body.ClientSize.Width - 30 - verSize.Width, 120);
-					e2.Graphics.DrawString(ver, littleFont, Brushes.White, verPt.X, 115);
+					e2.Graphics.DrawString(version, littleFont, Brushes.White, verPt.X, 115);
 					e2.Graphics.FillRectangle(Brushes.White, 10, 120, verPt.X - 10, 3);
 					e2.Graphics.FillRectangle(Brushes.White, verPt.X + verSize.Width, 120, 15, 3);
 					// Far line alignment places the about text at the bottom of its 100-pixel box.

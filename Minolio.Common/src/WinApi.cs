@@ -49,7 +49,7 @@ namespace Minolio.Common {
 				FOF_ALLOWUNDO = 0x0040,           // Preserve undo information, if possible.
 				FOF_SIMPLEPROGRESS = 0x0100,      // means don't show names of files
 				FOF_NOERRORUI = 0x0400,           // don't put up error UI
-				FOF_WANTNUKEWARNING = (ushort)0x4000       // Re recycle bin
+				FOF_WANTNUKEWARNING = 0x4000       // Re recycle bin
 			}
 
 			/// <summary>

@@ -47,7 +47,7 @@ namespace Minolio.EdicPlayer {
 		private void updatePlaybackControl() {
 			// Cursor position as a fraction of the active region, 0 at its start and near 1 at its
 			// end. Zero region length would divide by zero here.
-			float pcmPosition = ( float )( Program.model.audioOutputStream.Position - Program.model.audioInfo.ActiveRegionIndex ) / ( float )Program.model.audioInfo.ActiveRegionLength;
+			float pcmPosition = ( float )( Program.model.audioOutputStream.Position - Program.model.audioInfo.ActiveRegionIndex ) / Program.model.audioInfo.ActiveRegionLength;
 			// Real recording time is shown only when the file carries an origination date and
 			// absolute mode is on; otherwise elapsed time from zero is shown.
 			if( Program.model.audioInfo.originationDate != null && absoluteTimeMode ) {

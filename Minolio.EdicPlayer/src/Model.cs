@@ -320,7 +320,7 @@ namespace Minolio.EdicPlayer {
                         }
                     }
                     i += window.Length / 2; //50% перекрытие
-                    this.progress = (int)Math.Round(((float)(audioStream.Position - startPosition) / (float)endPosition) * 100);
+                    this.progress = (int)Math.Round(((float)(audioStream.Position - startPosition) / endPosition) * 100);
                 }
                 // A shorter scan still yields one marker if any candidate was found.
                 if (this.PauseMarkers.Count == 0 && minLevelPosition >= 0) {
@@ -435,7 +435,7 @@ namespace Minolio.EdicPlayer {
                             writer.Write(data, dataLength);
                         }
                         i += dataLength;
-                        progress = (int)Math.Round(((float)(audioStream.Position - info.ActiveRegionIndex) / (float)info.ActiveRegionLength) * 100);
+                        progress = (int)Math.Round(((float)(audioStream.Position - info.ActiveRegionIndex) / info.ActiveRegionLength) * 100);
                     }
                 } finally {
                     writer.Dispose();
@@ -484,7 +484,7 @@ namespace Minolio.EdicPlayer {
                 if (length / info.Channels > width) {
                     peakSize = (int)(Math.Max(1, length / info.Channels / (width * 2)) * info.Channels);
                 }
-                int numberOfPeaks = (int)Math.Ceiling((double)length / (double)peakSize);
+                int numberOfPeaks = (int)Math.Ceiling((double)length / peakSize);
                 for (int c = 0; c < info.OutputChannels; c++) {
                     Peaks.Add(new float[numberOfPeaks * 2]);
                 }
@@ -529,7 +529,7 @@ namespace Minolio.EdicPlayer {
 
                         remainedDataLength -= dataLength;
                     }
-                    progress = (int)Math.Round(((float)(audioStream.Position - startPosition) / (float)length) * 100);
+                    progress = (int)Math.Round(((float)(audioStream.Position - startPosition) / length) * 100);
                 }
             }
         }

@@ -189,7 +189,7 @@ namespace Minolio.EdicPlayer {
 				int value;
 				int val0;
 
-				if((int)this.orientation == (int)Orientation.Horizontal) {
+				if(this.orientation == Orientation.Horizontal) {
 					// Horisontal position
 					value = (this._value - this.minimum) * this.ClientRectangle.Width / (this.maximum - this.minimum);
 					if(value >= this.ClientRectangle.Width)
@@ -210,7 +210,7 @@ namespace Minolio.EdicPlayer {
 				// Draw bars
 				barRect = this.ClientRectangle;
 				LinearGradientMode mode;
-				if((int)this.orientation == (int)Orientation.Horizontal) {
+				if(this.orientation == Orientation.Horizontal) {
 					// Apply inflations
 					barRect.Inflate(0, -barRect.Height / 3);
 					// DrawRectangle paints one pixel beyond Width, so this keeps the outline
@@ -270,7 +270,7 @@ namespace Minolio.EdicPlayer {
 
 				// Draw cursor
 				p.Color = thumbColor;
-				if((int)this.orientation == (int)Orientation.Horizontal)
+				if(this.orientation == Orientation.Horizontal)
 					e.Graphics.DrawLine(p, value, 1, value, this.ClientRectangle.Height - 2);
 				else
 					e.Graphics.DrawLine(p, 1, value, this.ClientRectangle.Width - 2, value);
@@ -315,10 +315,10 @@ namespace Minolio.EdicPlayer {
 			base.OnMouseMove(e);
 
 			if(Capture & (e.Button == MouseButtons.Left)) {
-				int mouseValue = ((int)orientation == 0 ? e.Location.X : e.Location.Y);
+				int mouseValue = (orientation == Orientation.Horizontal ? e.Location.X : e.Location.Y);
 				// Uses size minus 1, so the last pixel maps exactly to Maximum. With width 101 and
 				// range 0..100, x = 50 gives 50.
-				int range = ((int)orientation == 0 ? ClientSize.Width : ClientSize.Height) - 1;
+				int range = (orientation == Orientation.Horizontal ? ClientSize.Width : ClientSize.Height) - 1;
 
 				this._value = (int)Math.Round(this.minimum + (float)mouseValue * (this.maximum - this.minimum) / range);
 

@@ -437,8 +437,8 @@ namespace Minolio.EdicPlayer
                         // scaled down by the channel count. Example with two channels: peakHeight
                         // is 1, lane centres are 0.5 and -0.5, and a peak of 1.0 on channel 0
                         // lands at y = 1.
-                        leftPeak = (float)(peaks[j][i] / peaks.Count + 1 - peakHeight / 2 - peakHeight * j);
-                        rightPeak = (float)(peaks[j][i + 1] / peaks.Count + 1 - peakHeight / 2 - peakHeight * j);
+                        leftPeak = peaks[j][i] / peaks.Count + 1 - peakHeight / 2 - peakHeight * j;
+                        rightPeak = peaks[j][i + 1] / peaks.Count + 1 - peakHeight / 2 - peakHeight * j;
 
                         Draw(currentPos, leftPeak);
                         Draw(currentPos, rightPeak);

@@ -38,7 +38,7 @@ namespace Minolio.EdicTimeline
           {
             if (process.Id != System.Diagnostics.Process.GetCurrentProcess().Id)
             {
-              User32.ShowWindow(process.MainWindowHandle.ToInt32(), 9);
+              User32.ShowWindow(process.MainWindowHandle.ToInt32(), User32.SW_RESTORE);
               User32.SetForegroundWindow(process.MainWindowHandle.ToInt32());
 
               break;

@@ -23,7 +23,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
             // Sizes are in interleaved samples. At 44100 Hz stereo: 5*44100/2048 = 107 (integer
             // division), 107*2048*2 = 438272 samples in the buffer, and the padding is 2048*2/2 =
             // 2048.
-            BufferedReading.Init(5 * this.info.SampleRate / 2048 * 2048 * this.info.Channels, 2048 * this.info.Channels / 2);
+            BufferedReading.Init(5 * this.info.SampleRate / FftWinSize * FftWinSize * this.info.Channels, FftWinSize * this.info.Channels / 2);
             DC = new DC(this.info, this.audioStream);
             AudioProcessors.Add(DC);
             Mixer = new Mixer(this.info, this.audioStream);
