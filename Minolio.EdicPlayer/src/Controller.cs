@@ -133,8 +133,8 @@ namespace Minolio.EdicPlayer {
 			if( Environment.GetCommandLineArgs().Length > 1 ) {
 				try {
 					Program.model.LoadWithArguments();
-				} catch( FileFormatIsNotSupportedException ffInvalidException ) {
-					Program.log.Warn( ffInvalidException );
+				} catch( FileFormatIsNotSupportedException exception ) {
+					Program.log.Warn( exception );
 					Program.view.ShowWarning( Program.resources.localizedStrings[ "M_FileFormatException" ] );
 					// Nothing more is set up once the form is closed.
 					Program.view.mainForm.Close();
@@ -235,8 +235,8 @@ namespace Minolio.EdicPlayer {
 			if( sender == Program.view.fileDialogs.openFileDialog ) {
 				try {
 					Program.model.Load( Program.view.fileDialogs.openFileDialog.FileName );
-				} catch( FileFormatIsNotSupportedException ffoInvalidException ) {
-					Program.log.Warn( ffoInvalidException );
+				} catch( FileFormatIsNotSupportedException exception ) {
+					Program.log.Warn( exception );
 					Program.view.ShowWarning( Program.resources.localizedStrings[ "M_FileFormatException" ] );
 					// Cancelling keeps the open dialog up after an unsupported file.
 					e.Cancel = true;

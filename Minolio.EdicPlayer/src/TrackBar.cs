@@ -177,7 +177,7 @@ namespace Minolio.EdicPlayer {
 			base.OnPaint(e);
 		}
 
-		private Pen p = new Pen(Color.Black);
+		private Pen thumbPen = new Pen(Color.Black);
 
 		/// <summary>
 		/// Draw tackbar
@@ -269,11 +269,11 @@ namespace Minolio.EdicPlayer {
 				}
 
 				// Draw cursor
-				p.Color = thumbColor;
+				thumbPen.Color = thumbColor;
 				if(this.orientation == Orientation.Horizontal)
-					e.Graphics.DrawLine(p, value, 1, value, this.ClientRectangle.Height - 2);
+					e.Graphics.DrawLine(thumbPen, value, 1, value, this.ClientRectangle.Height - 2);
 				else
-					e.Graphics.DrawLine(p, 1, value, this.ClientRectangle.Width - 2, value);
+					e.Graphics.DrawLine(thumbPen, 1, value, this.ClientRectangle.Width - 2, value);
 			} catch(Exception) {
 				// Sometimes ClientRectangle.Width is 0
 			}

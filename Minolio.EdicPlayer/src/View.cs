@@ -406,8 +406,8 @@ namespace Minolio.EdicPlayer
                 Draw(selectionStop, -1);
                 DeinitTool();
 
-				float parsedLeftVertical = 0;
-				float largestPreviousLeftVertical = 0;
+                float previousRightPeak = 0;
+                float previousLeftPeak = 0;
 
                 InitTool(Tool.Lines);
 
@@ -451,26 +451,26 @@ namespace Minolio.EdicPlayer
                             // Joins the previous column's second value to this column's second
                             // value. The two checks below add extra joins when neighbouring
                             // columns do not overlap vertically, so the trace has no gaps.
-                            Draw(previousPos, parsedLeftVertical);
+                            Draw(previousPos, previousRightPeak);
                             Draw(currentPos, rightPeak);
 
-                            if (largestPreviousLeftVertical > rightPeak)
+                            if (previousLeftPeak > rightPeak)
                             {
-                                Draw(previousPos, largestPreviousLeftVertical);
+                                Draw(previousPos, previousLeftPeak);
                                 Draw(currentPos, rightPeak);
                             }
 
-                            if (parsedLeftVertical < leftPeak)
+                            if (previousRightPeak < leftPeak)
                             {
-                                Draw(previousPos, parsedLeftVertical);
+                                Draw(previousPos, previousRightPeak);
                                 Draw(currentPos, leftPeak);
                             }
 
                         }
 
                         previousPos = currentPos;
-                        largestPreviousLeftVertical = leftPeak;
-						parsedLeftVertical = rightPeak;
+                        previousLeftPeak = leftPeak;
+                        previousRightPeak = rightPeak;
                     }
                 }
 

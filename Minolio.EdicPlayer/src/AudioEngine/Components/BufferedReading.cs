@@ -25,7 +25,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
         private int bufferDataLength;
 
         /// <summary>
-        /// Position of the beginning of the data in the buffer in the countext of countext of the data read from the source file stream.
+        /// Position of the beginning of the data in the buffer in the context of the data read from the source file stream.
         /// </summary>
         private long bufferDataPosition;
 
@@ -37,7 +37,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
         public event Handlers.StreamDataHandler UpdatedBuffer;
 
         /// <summary>
-        /// Directly initializes instance of BufferredStreamReading class.
+        /// Directly initializes instance of BufferedReading class.
         /// </summary>
         /// <param name="info"></param>
         /// <param name="audioStream"></param>
@@ -87,7 +87,7 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
                 backgroundAudioFileStream.Position = bufferDataPosition < 0 ? 0 : bufferDataPosition;
                 bufferDataLength = Bass.BASS_ChannelGetData(backgroundAudioFileStream, buffer, buffer.Length * 4) / 4;
 
-                int zc = 0;
+                int shiftedPastLengthCount = 0;
                 // Near the file start the position is negative. Data is shifted right by the
                 // part before the start and the front is filled with zeros, so indexes still match
                 // stream positions. Example: at position -2048, buffer[0..2047] are zeros.
@@ -97,24 +97,24 @@ namespace Minolio.EdicPlayer.AudioEngine.Components
                         if (i >= -bufferDataPosition)
                         {
                             buffer[i] = buffer[i + bufferDataPosition];
-                            if (bufferDataLength - i <= -bufferDataPosition) zc++;
+                            if (bufferDataLength - i <= -bufferDataPosition) shiftedPastLengthCount++;
                         }
                         else
                             buffer[i] = 0.0f;
                     }
-                // zc counts the shifted samples pushed past the read length, so the length drops
-                // to the samples actually present.
-                bufferDataLength -= zc;
+                // shiftedPastLengthCount counts the shifted samples pushed past the read length, so
+                // the length drops to the samples actually present.
+                bufferDataLength -= shiftedPastLengthCount;
 
                 // Processors run once per refill on the whole buffer, not once per ReadData call.
                 OnUpdatedBuffer(buffer, bufferDataLength, bufferDataPosition);
             }
 
-            int buffNotReadedCount = (int)(bufferDataPosition + bufferDataLength - streamPosition);
-            if (buffNotReadedCount < 0)
-                buffNotReadedCount = 0;
+            int unreadCount = (int)(bufferDataPosition + bufferDataLength - streamPosition);
+            if (unreadCount < 0)
+                unreadCount = 0;
 
-            int samplesCountToCopy = buffNotReadedCount < dataLength ? buffNotReadedCount : dataLength;
+            int samplesCountToCopy = unreadCount < dataLength ? unreadCount : dataLength;
             Array.Copy(buffer, streamPosition - bufferDataPosition, data, 0, samplesCountToCopy);
 
             // File streams are advanced manually because the data did not come from their own

@@ -138,12 +138,12 @@ namespace Minolio.EdicPlayer.AudioEngine.Primitives {
 					// The mirror bin gets the same gain, keeping the spectrum conjugate-symmetric
 					// so the inverse is real. Bin 1 pairs with 2047.
 					int complement = WinSize - f;
-					float real = smoothing[f];
+					float gain = smoothing[f];
 
-					outr[f] *= real;
-					outi[f] *= real;
-					outr[complement] *= real;
-					outi[complement] *= real;
+					outr[f] *= gain;
+					outi[f] *= gain;
+					outr[complement] *= gain;
+					outi[complement] *= gain;
 				}
 
 				// IFFT back
