@@ -174,8 +174,6 @@ namespace Minolio.EdicPlayer {
             }
         }
 
-
-
         internal class Loop : BackgroundWorker {
             internal EventHandler loop;
 
@@ -209,8 +207,6 @@ namespace Minolio.EdicPlayer {
                 BassFlac.LoadMe();
             }
 
-
-
             /// <summary>
             /// Frees in reverse order of loading. The finalizer runs on the finalizer thread, where
             /// an exception would end the process, so failures are only logged.
@@ -226,19 +222,6 @@ namespace Minolio.EdicPlayer {
                 }
             }
         }
-         
-
-
-
-
-
-
-
-
-
-
-
-
 
         /// <summary>
         /// Scans the start of the file for quiet windows and records one quietest position per
@@ -348,9 +331,6 @@ namespace Minolio.EdicPlayer {
             }
         }
 
-
-
-
         internal class AudioWriter : BackgroundWorker {
             AudioInfo info;
             AudioStream audioStream;
@@ -442,14 +422,6 @@ namespace Minolio.EdicPlayer {
                 }
             }
         }
-
-
-
-
-
-
-
-
 
         /// <summary>
         /// Builds per-channel min/max pairs for drawing the waveform of the active region.
