@@ -11,7 +11,9 @@ namespace Minolio.Tests {
 		static int Main(string[] args) {
 			var location = typeof(Runner).Assembly.Location;
 			if (Path.GetFileName(location) != "Tests.exe") {
-				File.WriteAllText(location + ".args", string.Join(" ", args));
+				// Written whole under another name first, so a reader never sees a half-written file.
+				File.WriteAllText(location + ".args.part", string.Join(" ", args));
+				File.Move(location + ".args.part", location + ".args");
 				return 0;
 			}
 			var runner = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(location), "xunit.console.exe"));

@@ -183,7 +183,7 @@ namespace Minolio.Tests {
 		public void OpenWithAndShowInExplorerStartTheShellPrograms() {
 			string shell = Helpers.TempFolder();
 			foreach (var name in new[] { "explorer.exe", "rundll32.exe" }) {
-				File.WriteAllText(Path.Combine(shell, name), "#!/bin/sh\necho \"$@\" > \"$0.args\"\n");
+				File.WriteAllText(Path.Combine(shell, name), "#!/bin/sh\necho \"$@\" > \"$0.part\" && mv \"$0.part\" \"$0.args\"\n");
 				System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(shell, name) + "\"").WaitForExit();
 			}
 			string path = Environment.GetEnvironmentVariable("PATH");
